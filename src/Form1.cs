@@ -474,7 +474,7 @@ namespace App
         /// <summary>
         /// Feeds one received byte to the decoder and returns whether a packet completed. A packet
         /// that completes with a good checksum is copied into the next ring slot and published by
-        /// advancing the head. Runs on the serial event thread.
+        /// advancing the head. Runs where serialPortMonitor_DataReceived runs.
         /// </summary>
         private bool UnPackRcvData(byte recData)
         {
@@ -539,8 +539,8 @@ namespace App
         #endregion
         #region  - 串口解包
         /// <summary>
-        /// Runs on a SerialPort worker thread, not the UI thread. It reads at most 100 bytes per
-        /// pass, and any exception, including one from decoding, is swallowed.
+        /// Runs on a SerialPort worker thread, or on Mono from the UI timer. It reads at most 100
+        /// bytes per pass, and any exception, including one from decoding, is swallowed.
         /// </summary>
         private void serialPortMonitor_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
@@ -713,6 +713,11 @@ namespace App
             if ((GetTickCount() - m_LastTick) > 1000)
             {
                 m_LastTick = GetTickCount();
+            }
+            // Mono 不触发 DataReceived，由定时器读取串口
+            if (serialPortMonitor.IsOpen && Type.GetType("Mono.Runtime") != null)
+            {
+                serialPortMonitor_DataReceived(serialPortMonitor, null);
             }
             DealRcvPackData();
         }
