@@ -43,6 +43,8 @@ namespace App
         //波形当前横坐标像素
         private float m_fDataXStep = 0;
         private UInt32 m_LastTick = 0;
+        // Mono 不触发 DataReceived，由定时器读取串口
+        private static readonly bool m_bReadOnTimer = Type.GetType("Mono.Runtime") != null;
         //GetTickCount() 获取Windows启动后经过的毫秒数
         [System.Runtime.InteropServices.DllImport("kernel32")]
         private static extern UInt32 GetTickCount();
@@ -714,8 +716,7 @@ namespace App
             {
                 m_LastTick = GetTickCount();
             }
-            // Mono 不触发 DataReceived，由定时器读取串口
-            if (serialPortMonitor.IsOpen && Type.GetType("Mono.Runtime") != null)
+            if (m_bReadOnTimer && serialPortMonitor.IsOpen)
             {
                 serialPortMonitor_DataReceived(serialPortMonitor, null);
             }
