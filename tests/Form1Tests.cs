@@ -73,7 +73,7 @@ namespace App.Tests
             Assert.Equal("信号采集工具.V1.0", title);
             // GetTickCount counts the milliseconds since the machine started.
             double uptime = double.Parse(File.ReadAllText("/proc/uptime").Split(' ')[0], CultureInfo.InvariantCulture);
-            uint expected = (uint)((ulong)(uptime * 1000) & 0xFFFFFFFF);
+            uint expected = (uint)(ulong)(uptime * 1000);
             Assert.True(Math.Min(expected - lastTick, lastTick - expected) < 5000, $"tick {lastTick}, uptime {expected} ms");
         }
 

@@ -9,9 +9,10 @@ namespace App.Tests
         // The example in PackUnpack.cs: header 0x71 with data 0x80, 0x01.
         static readonly byte[] Example = { 0x71, 0x81, 0x80, 0x81, 0x80, 0x80, 0x80, 0x80, 0x80, 0xF3 };
 
-        static List<bool> Feed(PackUnpack unpacker, IEnumerable<byte> bytes)
+        // The positions of the bytes that completed a packet.
+        static List<int> Feed(PackUnpack unpacker, IEnumerable<byte> bytes)
         {
-            return bytes.Select(unpacker.UnPackData).ToList();
+            return bytes.Select((b, i) => unpacker.UnPackData(b) ? i : -1).Where(i => i >= 0).ToList();
         }
 
         [Fact]
@@ -30,8 +31,7 @@ namespace App.Tests
             var unpacker = new PackUnpack();
             unpacker.PackData(ref pack);
 
-            var done = Feed(unpacker, pack);
-            Assert.Equal(new[] { 9 }, done.Select((d, i) => d ? i : -1).Where(i => i >= 0));
+            Assert.Equal(new[] { 9 }, Feed(unpacker, pack));
             Assert.Equal(data, unpacker.GetUnPackRslt().Take(8));
         }
 
@@ -41,13 +41,12 @@ namespace App.Tests
             var unpacker = new PackUnpack();
             var bad = (byte[])Example.Clone();
             bad[9] ^= 0x01;
-            Assert.DoesNotContain(true, Feed(unpacker, bad));
+            Assert.Empty(Feed(unpacker, bad));
 
             // A byte below 0x80 inside a packet drops it and is not taken as a new header, so
             // the packet it starts is lost as well; the next whole packet is decoded.
             var broken = Example.Take(5).Concat(Example).Concat(Example).ToList();
-            var done = Feed(unpacker, broken);
-            Assert.Equal(new[] { broken.Count - 1 }, done.Select((d, i) => d ? i : -1).Where(i => i >= 0));
+            Assert.Equal(new[] { broken.Count - 1 }, Feed(unpacker, broken));
         }
 
         [Fact]
