@@ -469,6 +469,11 @@ namespace App
 
         private void buttonUARTScan_Click(object sender, EventArgs e)
         {
+            // 串口打开时不能改端口名，保留当前列表
+            if (serialPortMonitor.IsOpen)
+            {
+                return;
+            }
             SearchAndAddSerialToComboBox(serialPortMonitor, comboBoxUARTPortNum);
         }
         #endregion
@@ -476,7 +481,8 @@ namespace App
         /// <summary>
         /// Feeds one received byte to the decoder and returns whether a packet completed. A packet
         /// that completes with a good checksum is copied into the next ring slot and published by
-        /// advancing the head. Runs where serialPortMonitor_DataReceived runs.
+        /// advancing the head; when the ring is full it is dropped. Runs where
+        /// serialPortMonitor_DataReceived runs.
         /// </summary>
         private bool UnPackRcvData(byte recData)
         {
@@ -511,6 +517,7 @@ namespace App
                 if (tempPackHead == tempPackTail)
                 {
                     MessageBox.Show("缓冲溢出。");
+                    return bHasFinish;
                 }
                 // iPackLen - 2 = 8 bytes: the header and seven decoded data bytes. Bytes 8 and 9
                 // are still in wire form and are not copied.
@@ -702,6 +709,8 @@ namespace App
                     m_fDataXStep = 0;
                 }
             }
+            br_BackColor.Dispose();
+            g_panel.Dispose();
             // Keeps the last sample as the start point for the next call.
             m_listDataWave.RemoveRange(0, count);
         }

@@ -87,8 +87,8 @@ namespace App
                 {
                     // 收到的字符层次不通过 
                     m_bGotPackId = false;
-                    // The partial packet is dropped, and this byte is not taken as a new header.
-                    return bHasFinish;
+                    // The partial packet is dropped, and this byte starts a new one.
+                    return UnPackData(data);
                 }
             }
             else // 如果状态机为：未找到数据包

@@ -188,5 +188,34 @@ namespace App.Tests
                 Assert.Equal(new ushort[] { 30 }, Get<List<ushort>>(form, "m_listDataWave"));
             }
         }
+
+        [Fact]
+        public void AFullRingKeepsItsPackets()
+        {
+            EventHandler closeBox = (s, e) =>
+            {
+                foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => !(f is Form1)).ToList())
+                {
+                    box.Close();
+                }
+            };
+            using (var form = new Form1())
+            {
+                Set(form, "m_iPackHead", 1999);
+                Set(form, "m_iPackTail", 0);
+                Application.Idle += closeBox;
+                try
+                {
+                    Feed(form, Frame(0x71, 1, 0, 0, 0, 0, 0, 0));
+                }
+                finally
+                {
+                    Application.Idle -= closeBox;
+                }
+                Tick(form);
+                // Slots 0 to 1998 are read; slot 1999 waits.
+                Assert.Equal(1999, Get<int>(form, "m_iPackTail"));
+            }
+        }
     }
 }

@@ -43,10 +43,9 @@ namespace App.Tests
             bad[9] ^= 0x01;
             Assert.Empty(Feed(unpacker, bad));
 
-            // A byte below 0x80 inside a packet drops it and is not taken as a new header, so
-            // the packet it starts is lost as well; the next whole packet is decoded.
+            // A byte below 0x80 inside a packet drops it and starts the next packet.
             var broken = Example.Take(5).Concat(Example).Concat(Example).ToList();
-            Assert.Equal(new[] { broken.Count - 1 }, Feed(unpacker, broken));
+            Assert.Equal(new[] { 14, broken.Count - 1 }, Feed(unpacker, broken));
         }
 
         [Fact]
