@@ -504,15 +504,9 @@ namespace App
                 }
                 int tempPackHead = (m_iPackHead + 1) % PACK_QUEUE_CNT;
                 int tempPackTail;
-                bool tempPackHeadLocked = false;
-                try
+                lock (m_lockObj)
                 {
-                    System.Threading.Monitor.Enter(m_lockObj, ref tempPackHeadLocked);
                     tempPackTail = m_iPackTail;
-                }
-                finally
-                {
-                    if (tempPackHeadLocked) System.Threading.Monitor.Exit(m_lockObj);
                 }
                 if (tempPackHead == tempPackTail)
                 {
@@ -527,20 +521,14 @@ namespace App
                 }
                 // The head moves only after the slot is filled, so the UI thread never reads a
                 // half-copied slot.
-                bool locked = false;
-                try
+                lock (m_lockObj)
                 {
-                    System.Threading.Monitor.Enter(m_lockObj, ref locked);
                     m_iPackHead = (m_iPackHead + 1) % PACK_QUEUE_CNT;
                     // The first packet also starts the tail, which makes the ring readable.
                     if (m_iPackTail == -1)
                     {
                         m_iPackTail = 0;
                     }
-                }
-                finally
-                {
-                    if (locked) System.Threading.Monitor.Exit(m_lockObj);
                 }
             }
             return bHasFinish;
@@ -587,16 +575,10 @@ namespace App
             //循环次数
             int iRecWhileCnt;
             int tempPackTail, tempPackHead;
-            bool locked = false;
-            try
+            lock (m_lockObj)
             {
-                System.Threading.Monitor.Enter(m_lockObj, ref locked);
                 tempPackHead = m_iPackHead;
                 tempPackTail = m_iPackTail;
-            }
-            finally
-            {
-                if (locked) System.Threading.Monitor.Exit(m_lockObj);
             }
             // Unwraps a head that has passed the end. Example: tail 1998 and head 3 become 1998
             // and 2003, so 5 slots are read (1998, 1999, 0, 1, 2).
@@ -616,17 +598,10 @@ namespace App
                 }
             }
 
-            bool locked2 = false;
-
-            try
+            lock (m_lockObj)
             {
-                System.Threading.Monitor.Enter(m_lockObj, ref locked2);
                 //数据解析完成后更新尾指针
                 m_iPackTail = (m_iPackTail + iRecWhileCnt) % PACK_QUEUE_CNT;
-            }
-            finally
-            {
-                if (locked2) System.Threading.Monitor.Exit(m_lockObj);
             }
 
             // Draws only once at least three samples are pending, matching DrawDataWave's own
