@@ -374,7 +374,7 @@ namespace App
             m_arrPackAfterUnpack = new byte[PACK_QUEUE_CNT][];
             for (int i = 0; i < PACK_QUEUE_CNT; i++)
             {
-                m_arrPackAfterUnpack[i] = new byte[10];
+                m_arrPackAfterUnpack[i] = new byte[PackUnpack.MAX_PACK_LEN];
             }
             // Must follow InitializeComponent, which creates serialPortMonitor.
             m_SendData = new SendData(serialPortMonitor);
@@ -588,13 +588,13 @@ namespace App
             }
             iRecWhileCnt = tempPackHead - tempPackTail;
 
-            for (int headRecWhileCnt = tempPackTail; headRecWhileCnt < tempPackHead; headRecWhileCnt++)
+            for (int i = tempPackTail; i < tempPackHead; i++)
             {
-                int recWhileCnt = headRecWhileCnt % PACK_QUEUE_CNT;
+                int iSlot = i % PACK_QUEUE_CNT;
                 // Only packets with header 0x71 are decoded. Other packets are still consumed.
-                if (m_arrPackAfterUnpack[recWhileCnt][0] == 0x71)
+                if (m_arrPackAfterUnpack[iSlot][0] == 0x71)
                 {
-                    AnalyzeData(m_arrPackAfterUnpack[recWhileCnt]);
+                    AnalyzeData(m_arrPackAfterUnpack[iSlot]);
                 }
             }
 
