@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO.Ports;
-using System.Text;
 using System.Windows.Forms;
 
 namespace App
@@ -383,14 +382,6 @@ namespace App
         #region  - 页面初始化函数区
         private void Form1_Load(object sender, EventArgs e)
         {
-            StringBuilder temp = new StringBuilder(255);
-            StringBuilder minimaLDevicePath = new StringBuilder(255);
-            StringBuilder minimaLDevicePriority = new StringBuilder(255);
-
-
-            StringBuilder dynamicDevicePath = new StringBuilder(255);
-            StringBuilder dynamicDevicePriority = new StringBuilder(255);
-
         }
 
         #endregion
@@ -487,7 +478,6 @@ namespace App
         private bool UnPackRcvData(byte recData)
         {
             int i;
-            int iPackLen = 0;
             bool bHasFinish = false;
 
             // 输入串口读到的每个字节
@@ -497,7 +487,6 @@ namespace App
                 // This is the decoder's own buffer, which the next UnPackData call overwrites, so
                 // it is copied into a slot below.
                 m_listPackAfterUnpack = m_cPackUnpack.GetUnPackRslt();
-                iPackLen = PackUnpack.MAX_PACK_LEN;
                 if (m_listPackAfterUnpack.Count > PackUnpack.MAX_PACK_LEN)
                 {
                     MessageBox.Show("长度异常");
@@ -513,9 +502,9 @@ namespace App
                     MessageBox.Show("缓冲溢出。");
                     return bHasFinish;
                 }
-                // iPackLen - 2 = 8 bytes: the header and seven decoded data bytes. Bytes 8 and 9
-                // are still in wire form and are not copied.
-                for (i = 0; i < iPackLen - 2; i++)
+                // MAX_PACK_LEN - 2 = 8 bytes: the header and seven decoded data bytes. Bytes 8
+                // and 9 are still in wire form and are not copied.
+                for (i = 0; i < PackUnpack.MAX_PACK_LEN - 2; i++)
                 {
                     m_arrPackAfterUnpack[tempPackHead][i] = m_listPackAfterUnpack[i];
                 }
@@ -569,9 +558,6 @@ namespace App
         /// </summary>
         private void DealRcvPackData()
         {
-            //解码前获取时间
-            uint nowTicks = GetTickCount();
-
             //循环次数
             int iRecWhileCnt;
             int tempPackTail, tempPackHead;
@@ -620,9 +606,6 @@ namespace App
         /// </summary>
         private void AnalyzeData(byte[] packAfterUnpack)
         {
-            byte temp = 0;
-            System.Drawing.Rectangle rect_WaveOut = new System.Drawing.Rectangle(0, 0, WAVE_X_SIZE, WAVE_Y_SIZE);
-
             byte iCmd = packAfterUnpack[1];
             switch (iCmd)
             {
@@ -630,8 +613,7 @@ namespace App
                     {
                         for (int i = 2; i < 7; i++)
                         {
-                            temp = packAfterUnpack[i];
-                            m_listDataWave.Add(temp);
+                            m_listDataWave.Add(packAfterUnpack[i]);
                         }
                     }
                     break;
@@ -721,11 +703,9 @@ namespace App
                 return;
             }
             List<byte> datatemLst = new List<byte>();
-            byte iWave = (byte)tem;
+            datatemLst.Add(0x80);
 
-            datatemLst.Add((byte)0x80);
-
-            datatemLst.Add(iWave);
+            datatemLst.Add((byte)tem);
 
             if (!m_SendData.m_ComPort.IsOpen)
             {

@@ -172,7 +172,7 @@ namespace App
                 temBit = (byte)(temBit >> 1);
             }
 
-            if ((byte)(byteTemp & 0x7f) != (byte)(listPack[9] & 0x7f))
+            if ((byteTemp & 0x7f) != (listPack[9] & 0x7f))
             {
                 return false;
             }
