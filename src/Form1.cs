@@ -696,16 +696,16 @@ namespace App
         /// </summary>
         private void comboBoxWave_SelectedIndexChanged(object sender, EventArgs e)
         {
-            int tem = comboBoxWave.SelectedIndex;
+            int iWave = comboBoxWave.SelectedIndex;
             // -1 means no item is selected.
-            if (tem < 0)
+            if (iWave < 0)
             {
                 return;
             }
             List<byte> datatemLst = new List<byte>();
             datatemLst.Add(0x80);
 
-            datatemLst.Add((byte)tem);
+            datatemLst.Add((byte)iWave);
 
             if (!m_SendData.m_ComPort.IsOpen)
             {

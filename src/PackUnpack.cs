@@ -127,8 +127,8 @@ namespace App
                 return;
             }
             UInt16 temBit; //临时存放右移的bit
-            int byteTemp;
-            byteTemp = pack[0];  //提取第一位作为填充
+            int iCheckSum;
+            iCheckSum = pack[0];  //提取第一位作为填充
             temBit = 0;
 
             // Runs from 8 down so pack[i - 1] is read before it is shifted up. The top bit of
@@ -137,14 +137,14 @@ namespace App
             {
                 temBit = (UInt16)(temBit << 1);
                 pack[i] = (byte)(pack[i - 1] | 0x80);
-                byteTemp += pack[i];                     //累加计算校验和
+                iCheckSum += pack[i];                     //累加计算校验和
                 temBit |= (byte)((pack[i - 1] & 0x80) >> 7);
             }
             pack[1] = (byte)(temBit | 0x80);
-            byteTemp += pack[1];
+            iCheckSum += pack[1];
             // Keeps only the low 7 bits of the sum. Example: header 0x71 with data 0x80, 0x01
             // encodes to 71 81 80 81 80 80 80 80 80 F3.
-            pack[9] = (byte)(byteTemp | 0x80);
+            pack[9] = (byte)(iCheckSum | 0x80);
             // pack[0]包头
             // pack[1]：原pack[1-7]的最高位集合
             // pack[2-8]：原pack[1-7]，最高位置1
@@ -158,21 +158,21 @@ namespace App
                 return false;
             }
             byte temBit;
-            int byteTemp;
-            byteTemp = listPack[0];
+            int iCheckSum;
+            iCheckSum = listPack[0];
             temBit = listPack[1];
-            byteTemp += temBit;
+            iCheckSum += temBit;
             // Counts up so listPack[i + 1] is read before iteration i + 1 overwrites it. The sum
             // covers wire bytes 0 to 8, and only its low 7 bits are checked against byte 9.
             for (int i = 1; i < 8; i++)
             {
-                byteTemp += listPack[i + 1];
+                iCheckSum += listPack[i + 1];
 
                 listPack[i] = (byte)((listPack[i + 1] & 0x7f) | ((temBit & 0x01) << 7));
                 temBit = (byte)(temBit >> 1);
             }
 
-            if ((byteTemp & 0x7f) != (listPack[9] & 0x7f))
+            if ((iCheckSum & 0x7f) != (listPack[9] & 0x7f))
             {
                 return false;
             }
